@@ -329,3 +329,18 @@ internal sealed class PageEdgeScroll
         }
     }
 }
+
+internal static class ExceptionFilter
+{
+    /// <summary>
+    /// False when the exception, or any exception it wraps, is one a process must not swallow;
+    /// an AggregateException is checked through all of its inner exceptions.
+    /// </summary>
+    internal static bool IsRecoverableComplex(Exception error) => error switch
+    {
+        OutOfMemoryException or StackOverflowException or AccessViolationException
+            or ThreadAbortException or System.Runtime.InteropServices.SEHException => false,
+        AggregateException aggregate => aggregate.InnerExceptions.All(IsRecoverableComplex),
+        _ => error.InnerException is not { } inner || IsRecoverableComplex(inner),
+    };
+}

@@ -17,6 +17,15 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace Selnorex.WebMini
 {
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            new Application().Run(new MiniWindow());
+        }
+    }
+
     internal sealed class ToolbarIdle
     {
         private long? since;
@@ -531,5 +540,12 @@ namespace Selnorex.WebMini
             }
             return Math.Clamp(factor, MinimumZoom, 1);
         }
+    }
+
+    internal enum WeReadPage
+    {
+        Other,
+        Site,
+        Reader,
     }
 }

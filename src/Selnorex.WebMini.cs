@@ -49,7 +49,7 @@ internal sealed record WindowEntitlement(long Version, DateTimeOffset IssuedAt, 
     /// <summary>
     /// Upper bound is 2^53-1, the largest integer exactly representable as a double.
     /// </summary>
-    private static long Integer(JsonElement element) { Require(element.ValueKind == JsonValueKind.Number && element.TryGetInt64(out var value) && value is >= 0 and <= 9_007_199_254_740_991); return value; }
+    private static long Integer(JsonElement element) { Require(element.ValueKind == JsonValueKind.Number); Require(element.TryGetInt64(out var value) && value is >= 0 and <= 9_007_199_254_740_991); return value; }
     private static bool Bool(JsonElement element, string name) => element.GetProperty(name).ValueKind switch { JsonValueKind.True => true, JsonValueKind.False => false, _ => throw new AuthProtocolException() };
     /// <summary>
     /// Only UTC with a literal Z and no fractional seconds; years 2000 to 9998.

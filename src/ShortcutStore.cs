@@ -142,3 +142,6 @@ internal sealed class ShortcutStore
     private static bool IsFileError(Exception ex) => ex is IOException || ex is UnauthorizedAccessException
         || ex is SecurityException;
 }
+
+/// <summary>一个常用网站：显示名称与归一化后的 HTTPS 地址，按此形状读写 shortcuts.json。</summary>
+internal sealed record SiteShortcut(string Name, string Address);
