@@ -2,8 +2,10 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace Selnorex.WebMini;
@@ -11,14 +13,24 @@ namespace Selnorex.WebMini;
 /// <summary>The program's window: a toolbar over the web view, with the start page laid over it.</summary>
 internal sealed class MiniWindow : Window
 {
+    const double MaximumZoom = 3;
+    const double EdgeBarWidth = 16; // PageEdgeScroll's bars
+    const double TopEdge = 6;
     readonly LocalStore store = new(System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnorex", "WebMini"));
     readonly WebView2CompositionControl web = new();
     readonly Canvas frame = new() { ClipToBounds = true };
     readonly Grid viewport = new();
+    readonly Grid root = new();
     readonly StackPanel toolbar = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 2, 4, 2) };
     readonly StartPage start;
     readonly PageCrop crop;
+    readonly PageEdgeScroll edge;
+    readonly WeReadFit fit;
+    readonly ToolbarIdle idle = new();
+    readonly DispatcherTimer idleTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    readonly TextBlock zoom = new() { VerticalAlignment = VerticalAlignment.Center, MinWidth = 40, TextAlignment = TextAlignment.Center };
+    bool hasPage;
 
     public MiniWindow()
     {
@@ -39,23 +51,51 @@ internal sealed class MiniWindow : Window
         // The frame gives the web view its size, so a resize takes effect before anything measures.
         frame.SizeChanged += (_, _) => crop.Apply(frame.ActualWidth, frame.ActualHeight, flush: true);
         viewport.Children.Add(frame);
+        // The edge bars join the viewport before the start page, so the start page covers them.
+        edge = new PageEdgeScroll(viewport, frame, web, crop);
         viewport.Children.Add(start);
+        fit = new WeReadFit(frame, web, crop, RefreshZoom) { Enabled = true };
+        web.SourceChanged += (_, _) => fit.UpdateSource(web.Source);
+        web.ZoomFactorChanged += (_, _) =>
+        {
+            RefreshZoom();
+            edge.Wake();
+        };
+        // Navigation events are raised for the top-level page only.
+        web.NavigationStarting += (_, _) =>
+        {
+            hasPage = false;
+            edge.NewDocument();
+        };
         web.NavigationCompleted += (_, e) =>
         {
+            hasPage = true;
             start.ContinueBrowsing.Visibility = Visibility.Visible;
-            // Only https addresses that the store accepts are kept; NavigationCompleted is raised
-            // for top-level pages only.
+            // Only https addresses that the store accepts are kept.
             if (e.IsSuccess) store.RecordVisit(web.CoreWebView2.Source);
+            UpdateScroll();
         };
+        start.IsVisibleChanged += (_, _) => UpdateScroll();
+        StateChanged += (_, _) => UpdateScroll();
 
         toolbar.Children.Add(Button("首页", "回到起始页", (_, _) => start.Visibility = Visibility.Visible));
-        var root = new Grid();
+        toolbar.Children.Add(Button("缩小", "缩小网页", (_, _) => StepZoom(-0.1)));
+        toolbar.Children.Add(zoom);
+        toolbar.Children.Add(Button("放大", "放大网页", (_, _) => StepZoom(0.1)));
+        RefreshZoom();
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition());
         Grid.SetRow(viewport, 1);
         root.Children.Add(toolbar);
         root.Children.Add(viewport);
         Content = root;
+        idleTimer.Tick += (_, _) => OnIdleTick();
+        idleTimer.Start();
+        Closed += (_, _) =>
+        {
+            idleTimer.Stop();
+            fit.Dispose();
+        };
     }
 
     internal static Button Button(string text, string toolTip, RoutedEventHandler click)
@@ -86,6 +126,33 @@ internal sealed class MiniWindow : Window
         // Source ignores a value equal to the current one, so a loaded core navigates directly.
         if (web.CoreWebView2 is { } core) core.Navigate(address);
         else web.Source = new Uri(address);
+    }
+
+    /// <summary>The bars follow a loaded page, paused while the start page covers it or the window is minimized.</summary>
+    void UpdateScroll() => edge.SetActive(hasPage,
+        start.Visibility == Visibility.Visible || WindowState == WindowState.Minimized);
+
+    void StepZoom(double step)
+    {
+        // A zoom by hand keeps its value over the weread.qq.com fit.
+        fit.KeepManualZoom();
+        web.ZoomFactor = Math.Clamp(Math.Round(web.ZoomFactor + step, 2), WeReadLayout.MinimumZoom, MaximumZoom);
+        // Before the core exists no ZoomFactorChanged is raised.
+        RefreshZoom();
+    }
+
+    void RefreshZoom() => zoom.Text = Math.Round(web.ZoomFactor * 100) + "%";
+
+    void OnIdleTick()
+    {
+        Point pointer = Mouse.GetPosition(viewport);
+        double width = viewport.ActualWidth, height = viewport.ActualHeight;
+        bool inViewport = pointer.X >= 0 && pointer.Y >= 0 && pointer.X <= width && pointer.Y <= height;
+        edge.UpdateIdle(inViewport && (pointer.X >= width - EdgeBarWidth || pointer.Y >= height - EdgeBarWidth));
+        Point top = Mouse.GetPosition(root);
+        bool atTop = top.Y >= 0 && top.Y < TopEdge && top.X >= 0 && top.X <= root.ActualWidth;
+        bool mayHide = !toolbar.IsMouseOver && !atTop && !start.IsMenuOpen;
+        toolbar.Visibility = idle.Update(Environment.TickCount64, mayHide) ? Visibility.Collapsed : Visibility.Visible;
     }
 
     /// <summary>A list of pages at the pointer; each item opens its page.</summary>

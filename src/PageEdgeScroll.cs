@@ -215,18 +215,24 @@ internal sealed class PageEdgeScroll
     }
 
     /// <summary>
-    /// Items 0–5 are read as numbers and 6–7 as flags. When the root element's overflow is visible,
-    /// the body's overflow decides whether root scrolling counts.
+    /// Items 0–5 are read as numbers, 6–7 as flags and 8 as the injected style's sequence number.
+    /// The flags are read with the injected style switched off, so they tell the page's own
+    /// overflow; when the root element's overflow is visible, the body's overflow decides whether
+    /// root scrolling counts.
     /// </summary>
     string Measure => "(() => {\n" +
         "  const el = document.scrollingElement;\n" +
         "  if (!el) return null;\n" +
+        "  const style = document.getElementById('" + styleId + "');\n" +
+        "  if (style) style.disabled = true;\n" +
         "  let css = getComputedStyle(document.documentElement);\n" +
         "  if (css.overflowX === 'visible' && css.overflowY === 'visible' && document.body)\n" +
         "    css = getComputedStyle(document.body);\n" +
         "  const allows = value => value !== 'hidden' && value !== 'clip';\n" +
+        "  const allowX = allows(css.overflowX), allowY = allows(css.overflowY);\n" +
+        "  if (style) style.disabled = false;\n" +
         "  return [innerWidth, innerHeight, el.scrollWidth, el.scrollHeight, scrollX, scrollY,\n" +
-        "          allows(css.overflowX), allows(css.overflowY), document.getElementById('" + styleId + "')?.wheelSequence || 0];\n" +
+        "          allowX, allowY, Number(style?.dataset.wheelSequence || 0)];\n" +
         "})()";
 
     /// <summary>One serialized measure/apply pass. Scans run only while active and during interaction bursts.</summary>
@@ -271,7 +277,8 @@ internal sealed class PageEdgeScroll
                     + " if (active && !box) { event.preventDefault(); event.stopPropagation(); if (event.stopImmediatePropagation) event.stopImmediatePropagation(); }"
                     + " }, { passive: false, capture: true }); } })()");
                 styled = true;
-                wheelSequence = document.RootElement[8].GetInt64();
+                // The injection wrote the measured sequence plus one, so the next pass matches.
+                wheelSequence = document.RootElement[8].GetInt64() + 1;
             }
             JsonElement m = document.RootElement;
             double Field(int i) => m[i].GetDouble();
