@@ -29,6 +29,9 @@ internal sealed class MiniWindow : Window
     readonly WeReadFit fit;
     readonly ToolbarIdle idle = new();
     readonly DispatcherTimer idleTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    readonly Popup settings = new() { StaysOpen = false, Placement = PlacementMode.Bottom };
+    readonly Button favorite;
+    readonly UpdatePanel updates = new();
     readonly TextBlock zoom = new() { VerticalAlignment = VerticalAlignment.Center, MinWidth = 40, TextAlignment = TextAlignment.Center };
     bool hasPage;
 
@@ -83,6 +86,43 @@ internal sealed class MiniWindow : Window
         toolbar.Children.Add(zoom);
         toolbar.Children.Add(Button("放大", "放大网页", (_, _) => StepZoom(0.1)));
         RefreshZoom();
+        // The popup closes itself when a click lands outside it, so the button only opens it.
+        var settingsButton = Button("设置", "收藏、显示选项与检查更新", (_, _) => settings.IsOpen = true);
+        toolbar.Children.Add(settingsButton);
+        favorite = Button("收藏本页", "收藏或取消收藏当前网页", (_, _) =>
+        {
+            store.ToggleFavorite(web.Source.AbsoluteUri);
+            start.RefreshSites();
+            RefreshFavorite();
+        });
+        var options = new StackPanel { Margin = new Thickness(8), MinWidth = 220 };
+        options.Children.Add(favorite);
+        // The switches hold for the session; their defaults are the parts' own starting states.
+        options.Children.Add(Check("适配微信读书", true, on =>
+        {
+            fit.Enabled = on;
+            fit.Refresh();
+        }));
+        options.Children.Add(Check("裁剪网页", false, on =>
+        {
+            crop.SetCropped(on);
+            crop.Apply(frame.ActualWidth, frame.ActualHeight, flush: true);
+            fit.Refresh();
+            edge.Wake();
+        }));
+        options.Children.Add(Check("自动隐藏滚动条", false, edge.SetAutoHide));
+        options.Children.Add(updates);
+        settings.Child = new Border
+        {
+            Background = SystemColors.WindowBrush,
+            BorderBrush = SystemColors.ActiveBorderBrush,
+            BorderThickness = new Thickness(1),
+            Child = options
+        };
+        settings.PlacementTarget = settingsButton;
+        settings.Opened += (_, _) => RefreshFavorite();
+        updates.AvailabilityChanged += available => settingsButton.Content = available ? "设置 •" : "设置";
+        ContentRendered += async (_, _) => await updates.StartAsync(TimeSpan.FromSeconds(5));
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition());
         Grid.SetRow(viewport, 1);
@@ -95,6 +135,7 @@ internal sealed class MiniWindow : Window
         {
             idleTimer.Stop();
             fit.Dispose();
+            updates.Dispose();
         };
     }
 
@@ -118,6 +159,22 @@ internal sealed class MiniWindow : Window
         var decoder = BitmapDecoder.Create(new Uri("pack://application:,,,/WebMini.ico"),
             BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
         return decoder.Frames.OrderBy(icon => Math.Abs(icon.PixelWidth - size)).First();
+    }
+
+    static CheckBox Check(string text, bool on, Action<bool> changed)
+    {
+        var box = new CheckBox { Content = text, IsChecked = on, Margin = new Thickness(4, 6, 4, 2) };
+        box.Click += (_, _) => changed(box.IsChecked == true);
+        return box;
+    }
+
+    /// <summary>Only a loaded page whose address the store takes can be favorited.</summary>
+    void RefreshFavorite()
+    {
+        string? address = hasPage ? LocalStore.ParseAddress(web.Source.AbsoluteUri)?.AbsoluteUri : null;
+        favorite.IsEnabled = address is not null;
+        favorite.Content = address is not null && store.Favorites.Contains(address) ? "取消收藏" : "收藏本页";
+        AutomationProperties.SetName(favorite, (string)favorite.Content);
     }
 
     void Open(string address)
@@ -151,7 +208,7 @@ internal sealed class MiniWindow : Window
         edge.UpdateIdle(inViewport && (pointer.X >= width - EdgeBarWidth || pointer.Y >= height - EdgeBarWidth));
         Point top = Mouse.GetPosition(root);
         bool atTop = top.Y >= 0 && top.Y < TopEdge && top.X >= 0 && top.X <= root.ActualWidth;
-        bool mayHide = !toolbar.IsMouseOver && !atTop && !start.IsMenuOpen;
+        bool mayHide = !toolbar.IsMouseOver && !atTop && !settings.IsOpen && !start.IsMenuOpen;
         toolbar.Visibility = idle.Update(Environment.TickCount64, mayHide) ? Visibility.Collapsed : Visibility.Visible;
     }
 
