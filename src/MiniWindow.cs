@@ -1,3 +1,6 @@
+using System.IO;
+using System.Net.Http;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -16,7 +19,7 @@ internal sealed class MiniWindow : Window
     const double MaximumZoom = 3;
     const double EdgeBarWidth = 16; // PageEdgeScroll's bars
     const double TopEdge = 6;
-    readonly LocalStore store = new(System.IO.Path.Combine(
+    readonly LocalStore store = new(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnorex", "WebMini"));
     readonly WebView2CompositionControl web = new();
     readonly Canvas frame = new() { ClipToBounds = true };
@@ -32,6 +35,11 @@ internal sealed class MiniWindow : Window
     readonly Popup settings = new() { StaysOpen = false, Placement = PlacementMode.Bottom };
     readonly Button favorite;
     readonly UpdatePanel updates = new();
+    readonly WebMiniAuth auth = new();
+    readonly Image qr = new() { Width = 160, Height = 160, Visibility = Visibility.Collapsed };
+    readonly TextBlock signInStatus = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 2, 4, 2) };
+    CancellationTokenSource? signIn;
+    EntitlementHistory? history;
     readonly TextBlock zoom = new() { VerticalAlignment = VerticalAlignment.Center, MinWidth = 40, TextAlignment = TextAlignment.Center };
     bool hasPage;
 
@@ -43,7 +51,7 @@ internal sealed class MiniWindow : Window
         Height = 720;
         web.CreationProperties = new CoreWebView2CreationProperties
         {
-            UserDataFolder = System.IO.Path.Combine(store.DataFolder, "WebView2")
+            UserDataFolder = Path.Combine(store.DataFolder, "WebView2")
         };
         start = new StartPage(store, Open,
             () => ShowList(store.Favorites, "还没有收藏"), () => ShowList(store.Recent, "还没有打开过网页"));
@@ -112,6 +120,9 @@ internal sealed class MiniWindow : Window
         }));
         options.Children.Add(Check("自动隐藏滚动条", false, edge.SetAutoHide));
         options.Children.Add(updates);
+        options.Children.Add(Button("微信扫码登录", "用微信扫码登录并查看开通状态", async (_, _) => await SignInAsync()));
+        options.Children.Add(qr);
+        options.Children.Add(signInStatus);
         settings.Child = new Border
         {
             Background = SystemColors.WindowBrush,
@@ -136,6 +147,8 @@ internal sealed class MiniWindow : Window
             idleTimer.Stop();
             fit.Dispose();
             updates.Dispose();
+            signIn?.Cancel();
+            auth.Dispose();
         };
     }
 
@@ -159,6 +172,63 @@ internal sealed class MiniWindow : Window
         var decoder = BitmapDecoder.Create(new Uri("pack://application:,,,/WebMini.ico"),
             BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
         return decoder.Frames.OrderBy(icon => Math.Abs(icon.PixelWidth - size)).First();
+    }
+
+    /// <summary>WeChat QR sign-in, then the entitlement's status; a new sign-in ends the one running.</summary>
+    async Task SignInAsync()
+    {
+        signIn?.Cancel();
+        using var cancel = new CancellationTokenSource();
+        signIn = cancel;
+        string result;
+        try
+        {
+            (string scene, byte[] png, int expiresIn) = await auth.CreateQr(cancel.Token);
+            long deadline = Environment.TickCount64 + expiresIn * 1000L;
+            qr.Source = BitmapFrame.Create(new MemoryStream(png), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            qr.Visibility = Visibility.Visible;
+            signInStatus.Text = "请用微信扫码登录";
+            string? ticket = null;
+            while (ticket is null)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(2), cancel.Token);
+                if (Environment.TickCount64 >= deadline) break;
+                (string state, ticket) = await auth.PollQr(scene, cancel.Token);
+                if (state == "expired") break;
+            }
+            if (ticket is null)
+            {
+                result = "二维码已过期，请重新登录";
+            }
+            else
+            {
+                string token = await auth.ExchangeQr(ticket, cancel.Token);
+                (history, WindowEntitlement entitlement) = await auth.Entitlement(token, history, cancel.Token);
+                // Allows is false for an active record without a date, so ExpiresAt is set below.
+                result = !entitlement.Allows(DateTimeOffset.UtcNow) ? "未开通或已过期"
+                    : entitlement.Lifetime ? "已开通（永久）"
+                    : $"已开通，{entitlement.ExpiresAt!.Value.ToLocalTime():yyyy-MM-dd} 到期";
+            }
+        }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested)
+        {
+            return; // a newer sign-in, or the closed window, ended this one
+        }
+        // A timeout is a cancellation that nobody asked for; an image that is no picture fails as
+        // a broken answer does.
+        catch (Exception error) when (error is WebMiniHttpException || error is AuthProtocolException ||
+                                   error is HttpRequestException || error is JsonException ||
+                                   error is OperationCanceledException || error is NotSupportedException ||
+                                   error is FileFormatException)
+        {
+            result = "登录失败，请稍后再试";
+        }
+        finally
+        {
+            if (signIn == cancel) signIn = null;
+        }
+        qr.Visibility = Visibility.Collapsed;
+        signInStatus.Text = result;
     }
 
     static CheckBox Check(string text, bool on, Action<bool> changed)

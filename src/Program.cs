@@ -210,7 +210,10 @@ namespace Selnorex.WebMini
 
         internal static Uri ApiOrigin()
         {
-            return new Uri("https://vendor.example/");
+            // WEBMINI_API_ORIGIN points the client at another server, such as a test's own
+            // listener; the entitlement must still carry the vendor's signature.
+            return new Uri(Environment.GetEnvironmentVariable("WEBMINI_API_ORIGIN") is { Length: > 0 } origin
+                ? origin : "https://vendor.example/");
         }
 
         public async Task<(string, byte[], int)> CreateQr(CancellationToken ct)
@@ -238,7 +241,7 @@ namespace Selnorex.WebMini
             // A missing or non-integer expires_in falls back to 300 seconds; any value is then
             // kept within 1 to 600, so 0 or a negative number becomes 1.
             int expires = root.TryGetProperty("expires_in", out JsonElement value) &&
-                value.TryGetInt32(out int seconds) ? seconds : 300;
+                value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int seconds) ? seconds : 300;
             return (scene, png, Math.Clamp(expires, 1, 600));
         }
 
