@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security;
 using System.Text.Json;
 
 namespace Selnorex.WebMini;
@@ -70,7 +69,7 @@ internal sealed class LocalStore
             if (length <= 0 || length > MaxFileBytes) return null;
             return JsonSerializer.Deserialize<Pages>(stream);
         }
-        catch (Exception ex) when (IsFileError(ex) || ex is JsonException) { return null; }
+        catch (Exception ex) when (ShortcutStore.IsFileError(ex) || ex is JsonException) { return null; }
     }
 
     private void Save(List<string> favorites, List<string> recent)
@@ -91,12 +90,9 @@ internal sealed class LocalStore
             Favorites = favorites.AsReadOnly();
             Recent = recent.AsReadOnly();
         }
-        catch (Exception ex) when (IsFileError(ex)) { }
-        finally { try { File.Delete(temp); } catch (Exception ex) when (IsFileError(ex)) { } }
+        catch (Exception ex) when (ShortcutStore.IsFileError(ex)) { }
+        finally { try { File.Delete(temp); } catch (Exception ex) when (ShortcutStore.IsFileError(ex)) { } }
     }
-
-    private static bool IsFileError(Exception ex) => ex is IOException || ex is UnauthorizedAccessException
-        || ex is SecurityException;
 
     private sealed record Pages(string?[]? Favorites, string?[]? Recent);
 }

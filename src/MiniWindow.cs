@@ -38,9 +38,9 @@ internal sealed class MiniWindow : Window
     readonly WebMiniAuth auth = new();
     readonly Image qr = new() { Width = 160, Height = 160, Visibility = Visibility.Collapsed };
     readonly TextBlock signInStatus = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 2, 4, 2) };
+    readonly TextBlock zoom = new() { VerticalAlignment = VerticalAlignment.Center, MinWidth = 40, TextAlignment = TextAlignment.Center };
     CancellationTokenSource? signIn;
     EntitlementHistory? history;
-    readonly TextBlock zoom = new() { VerticalAlignment = VerticalAlignment.Center, MinWidth = 40, TextAlignment = TextAlignment.Center };
     bool hasPage;
 
     public MiniWindow()
@@ -204,7 +204,7 @@ internal sealed class MiniWindow : Window
             {
                 string token = await auth.ExchangeQr(ticket, cancel.Token);
                 (history, WindowEntitlement entitlement) = await auth.Entitlement(token, history, cancel.Token);
-                // Allows is false for an active record without a date, so ExpiresAt is set below.
+                // Allows holds for a record that is not lifetime only when ExpiresAt is set.
                 result = !entitlement.Allows(DateTimeOffset.UtcNow) ? "未开通或已过期"
                     : entitlement.Lifetime ? "已开通（永久）"
                     : $"已开通，{entitlement.ExpiresAt!.Value.ToLocalTime():yyyy-MM-dd} 到期";

@@ -139,7 +139,7 @@ internal sealed class ShortcutStore
         finally { try { File.Delete(temp); } catch (Exception ex) when (IsFileError(ex)) { } }
     }
 
-    private static bool IsFileError(Exception ex) => ex is IOException || ex is UnauthorizedAccessException
+    internal static bool IsFileError(Exception ex) => ex is IOException || ex is UnauthorizedAccessException
         || ex is SecurityException;
 }
 
