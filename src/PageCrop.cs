@@ -15,7 +15,7 @@ internal readonly record struct PageScrollOffset(double X, double Y);
 internal sealed class PageCrop
 {
     readonly WebView2CompositionControl web;
-    Size frameSize, kept;
+    Size frameSize, kept, size;
     Point offset;
 
     public PageCrop(WebView2CompositionControl web)
@@ -50,7 +50,7 @@ internal sealed class PageCrop
     public void Apply(double width, double height, bool flush)
     {
         frameSize = new Size(Math.Max(0, width), Math.Max(0, height));
-        Size size = IsFitted ? frameSize : kept;
+        size = IsFitted ? frameSize : kept;
         web.Width = size.Width;
         web.Height = size.Height;
         Place();
@@ -65,10 +65,8 @@ internal sealed class PageCrop
     {
         // The pan never shows past the web view's edge; a web view no larger than the frame has
         // no pan at all.
-        double width = double.IsNaN(web.Width) ? 0 : web.Width;
-        double height = double.IsNaN(web.Height) ? 0 : web.Height;
-        Pan = new Point(Math.Clamp(offset.X, 0, Math.Max(0, width - frameSize.Width)),
-            Math.Clamp(offset.Y, 0, Math.Max(0, height - frameSize.Height)));
+        Pan = new Point(Math.Clamp(offset.X, 0, Math.Max(0, size.Width - frameSize.Width)),
+            Math.Clamp(offset.Y, 0, Math.Max(0, size.Height - frameSize.Height)));
         Canvas.SetLeft(web, -Pan.X);
         Canvas.SetTop(web, -Pan.Y);
     }
