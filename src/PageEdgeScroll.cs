@@ -276,6 +276,12 @@ internal sealed class PageEdgeScroll
                     + "[role=button],[role=slider],[tabindex],[contenteditable=\"\"],[contenteditable=\"true\"],[contenteditable=\"plaintext-only\"]') : null;"
                     + " if (active && !box) { event.preventDefault(); event.stopPropagation(); if (event.stopImmediatePropagation) event.stopImmediatePropagation(); }"
                     + " }, { passive: false, capture: true }); } })()");
+                // A switch during the injection leaves styled clear, so the new document is styled.
+                if (marker != epoch)
+                {
+                    HideBars();
+                    return;
+                }
                 styled = true;
                 // The injection wrote the measured sequence plus one, so the next pass matches.
                 wheelSequence = document.RootElement[8].GetInt64() + 1;
