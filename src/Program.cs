@@ -296,10 +296,10 @@ namespace Selnorex.WebMini
             return document.RootElement.Clone();
         }
 
-        public async Task<(EntitlementHistory, WindowEntitlement)> Entitlement(string child,
+        public async Task<(EntitlementHistory, WindowEntitlement)> Entitlement(string token,
             EntitlementHistory? previous, CancellationToken ct)
         {
-            JsonElement root = await Call(HttpMethod.Get, "/v2/entitlement?product=window", child, ct)
+            JsonElement root = await Call(HttpMethod.Get, "/v2/entitlement?product=window", token, ct)
                 .ConfigureAwait(false);
             string subject = RequiredString(root, "entitlement_subject_id");
             // The subject must stay the same as in the earlier history, so an entitlement for a
