@@ -303,7 +303,7 @@ internal sealed class PageEdgeScroll
                 // On failure the previous scroll is restored before rethrowing, so crop state
                 // matches what was applied; the outer handler then hides the bars.
                 try { crop.Apply(frame.ActualWidth, frame.ActualHeight, flush: false); }
-                catch (Exception error) when (ExceptionFilter.IsRecoverableComplex(error))
+                catch (Exception error) when (ExceptionFilter.IsRecoverable(error))
                 {
                     crop.PageScroll = previous;
                     throw;
@@ -329,7 +329,7 @@ internal sealed class PageEdgeScroll
         catch (WebView2RuntimeNotFoundException) { HideBars(); }
         catch (ObjectDisposedException) { HideBars(); }
         catch (InvalidOperationException error) when (error.Message.Contains("closed", StringComparison.OrdinalIgnoreCase)) { HideBars(); }
-        catch (Exception error) when (ExceptionFilter.IsRecoverableComplex(error))
+        catch (Exception error) when (ExceptionFilter.IsRecoverable(error))
         {
             HideBars();
         }
@@ -349,11 +349,11 @@ internal static class ExceptionFilter
     /// False when the exception, or any exception it wraps, is one a process must not swallow;
     /// an AggregateException is checked through all of its inner exceptions.
     /// </summary>
-    internal static bool IsRecoverableComplex(Exception error) => error switch
+    internal static bool IsRecoverable(Exception error) => error switch
     {
         OutOfMemoryException or StackOverflowException or AccessViolationException
             or ThreadAbortException or System.Runtime.InteropServices.SEHException => false,
-        AggregateException aggregate => aggregate.InnerExceptions.All(IsRecoverableComplex),
-        _ => error.InnerException is not { } inner || IsRecoverableComplex(inner),
+        AggregateException aggregate => aggregate.InnerExceptions.All(IsRecoverable),
+        _ => error.InnerException is not { } inner || IsRecoverable(inner),
     };
 }
