@@ -289,7 +289,7 @@ namespace Selnorex.WebMini
                 throw new WebMiniHttpException(response.StatusCode);
             }
             byte[] payload = await response.Content.ReadAsByteArrayAsync(timeout.Token).ConfigureAwait(false);
-            using JsonDocument document = JsonDocument.Parse((ReadOnlyMemory<byte>)payload,
+            using JsonDocument document = JsonDocument.Parse(payload,
                 new JsonDocumentOptions { MaxDepth = 12 });
             // Clone detaches the element from the document, which is disposed when this method
             // returns.
@@ -336,11 +336,10 @@ namespace Selnorex.WebMini
         {
             using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(10));
-            CancellationToken requestCt = timeout.Token;
             using HttpRequestMessage request = new(method, path);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using HttpResponseMessage response = await http.SendAsync(request,
-                HttpCompletionOption.ResponseHeadersRead, requestCt).ConfigureAwait(false);
+                HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 throw new WebMiniHttpException(response.StatusCode);
@@ -351,11 +350,11 @@ namespace Selnorex.WebMini
             {
                 throw new AuthProtocolException();
             }
-            using Stream stream = await response.Content.ReadAsStreamAsync(requestCt).ConfigureAwait(false);
+            using Stream stream = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
             using MemoryStream bytes = new();
             byte[] chunk = new byte[8192];
             int read;
-            while ((read = await stream.ReadAsync(chunk, requestCt).ConfigureAwait(false)) != 0)
+            while ((read = await stream.ReadAsync(chunk, timeout.Token).ConfigureAwait(false)) != 0)
             {
                 // The check runs before the write, so the buffer never holds more than 65536
                 // bytes.
@@ -365,7 +364,7 @@ namespace Selnorex.WebMini
                 }
                 bytes.Write(chunk, 0, read);
             }
-            using JsonDocument document = JsonDocument.Parse((ReadOnlyMemory<byte>)bytes.ToArray(),
+            using JsonDocument document = JsonDocument.Parse(bytes.ToArray(),
                 new JsonDocumentOptions { MaxDepth = 12 });
             JsonElement root = document.RootElement;
             // Duplicate property names are rejected rather than resolved.
