@@ -251,7 +251,7 @@ internal sealed class StartPage : Grid
         }
         var title = Label(site is null ? "添加网站" : "编辑网站", 14, TextInk, true);
         form.Children.Add(title);
-        var name = Field("名称（选填）", "ShortcutName", site?.Name, 32);
+        var name = Field("名称（选填）", "ShortcutName", site?.Name, ShortcutStore.MaxNameLength);
         var address = Field("网址（HTTPS）", "ShortcutAddress", site?.Address, 4096);
         var status = Label("", 12, Rose);
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
@@ -260,7 +260,7 @@ internal sealed class StartPage : Grid
         status.Margin = new Thickness(0, 5, 0, 0);
         form.Children.Add(status);
         var buttons = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) };
-        Button action(string text, string id, Action handler)
+        Button AddButton(string text, string id, Action handler)
         {
             var button = ActionButton(text, id, handler);
             buttons.Children.Add(button);
@@ -286,16 +286,13 @@ internal sealed class StartPage : Grid
                 edit.Focus();
             }
         }
-        var save = action("保存", "ShortcutSave", () => Finish(shortcuts.AddOrUpdate(index, name.Text, address.Text)));
+        var save = AddButton("保存", "ShortcutSave", () => Finish(shortcuts.AddOrUpdate(index, name.Text, address.Text)));
         save.Background = Wash;
         save.BorderBrush = Hairline;
-        action("取消", "ShortcutCancel", () => { CloseEditor(); edit.Focus(); });
+        AddButton("取消", "ShortcutCancel", () => { CloseEditor(); edit.Focus(); });
         if (index is not null)
         {
-            var existing = index.Value;
-            // The index is copied so the remove handler deletes the entry this form was opened
-            // for.
-            var remove = action("移除入口", "ShortcutRemove", () => Finish(shortcuts.Remove(existing)));
+            var remove = AddButton("移除入口", "ShortcutRemove", () => Finish(shortcuts.Remove(index.Value)));
             remove.Foreground = Rose;
         }
         form.Children.Add(buttons);
@@ -438,7 +435,7 @@ internal sealed class StartPage : Grid
         // Triggers are applied in order, so pressed overrides hover while both hold, and keyboard
         // focus overrides the border colour of both.
         State(UIElement.IsMouseOverProperty, Wash, Hairline);
-        State(System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Soft, Accent);
+        State(ButtonBase.IsPressedProperty, Soft, Accent);
         var focus = new Trigger { Property = UIElement.IsKeyboardFocusedProperty, Value = true };
         focus.Setters.Add(new Setter(Border.BorderBrushProperty, Accent, "Frame"));
         // A 2 pixel accent border marks keyboard focus, since the default dashed focus visual is
@@ -497,7 +494,7 @@ internal sealed class StartPage : Grid
     {
         // The int holds 0xRRGGBB; each shift moves one byte to the bottom and the byte cast keeps
         // only it, so 0x195BA4 gives red 0x19, green 0x5B and blue 0xA4.
-        var color = System.Windows.Media.Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+        var color = Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
         var brush = new SolidColorBrush(color);
         // Frozen brushes cannot change, and they can be shared by every page and across threads.
         brush.Freeze();
