@@ -94,7 +94,7 @@ namespace Selnorex.WebMini
                 // case no browser is started.
                 if (disposed || ((FrameworkElement)sender!).Visibility != Visibility.Visible)
                 {
-                    return; // raced close/remove; no browser start
+                    return;
                 }
                 try
                 {
